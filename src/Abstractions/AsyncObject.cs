@@ -8,7 +8,7 @@ public abstract class AsyncObject
 {
     public string ToJson()
     {
-        return JsonSerializer.Serialize(this);
+        return JsonSerializer.Serialize(this, GetType());
     }
     
     /// <summary>
