@@ -180,5 +180,11 @@ public class PublisherTests(ReceiverHost host) : IClassFixture<ReceiverHost>
 
         Assert.Equal(request.RequestId, OrdersController.ReceivedJson.RequestId);
         Assert.Equal(data.GetRawText(), OrdersController.ReceivedJson.Data.GetRawText());
+
+        // The same type, first with plain data, then with a JsonElement in its object-typed Data.
+        var publisher = host.Publisher("GeneralKey", "orders-key");
+        Assert.True(await publisher.Publish("orders/json", new AsyncRequestData<object> { Data = "plain" }));
+        Assert.True(await publisher.Publish("orders/json", new AsyncRequestData<object> { Data = data }));
+        Assert.Equal(data.GetRawText(), OrdersController.ReceivedJson.Data.GetRawText());
     }
 }

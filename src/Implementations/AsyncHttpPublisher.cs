@@ -1,5 +1,4 @@
 using System.Collections;
-using System.Collections.Concurrent;
 using System.Reflection;
 using AsyncHandlerManager.HTTPProvider.Abstractions;
 using AsyncHandlerManager.HTTPProvider.Interfaces;
@@ -14,12 +13,6 @@ namespace AsyncHandlerManager.HTTPProvider.Implementations;
 public class AsyncHttpPublisher
     (IServiceScopeFactory serviceScopeFactory, IHttpClientFactory httpClientFactory) : IAsyncHttpPublisher
 {
-    /// <summary>
-    /// Keyed by the root object's runtime type only, so the first instance checked decides the
-    /// serializer for every later instance of that type.
-    /// </summary>
-    private static readonly ConcurrentDictionary<Type, bool> _systemJsonCache = new();
-
     public async Task<bool> Publish(string name, string endpoint, string requestData, int retryCount = 1)
     {
         // RetryAsync(n) allows n retries after the first try: retryCount 1 means at most two
@@ -84,15 +77,12 @@ public class AsyncHttpPublisher
 
     /// <summary>
     /// Picks System.Text.Json when a JsonElement appears anywhere in the walked graph, since
-    /// Newtonsoft.Json has no handling for JsonElement; otherwise Newtonsoft.Json is used.
+    /// Newtonsoft.Json has no handling for JsonElement; otherwise Newtonsoft.Json is used. Each
+    /// instance is walked, as an object-typed member may hold a JsonElement in one and not another.
     /// </summary>
     private static bool NeedsSystemJson(object? obj)
     {
         if (obj is null) return false;
-
-        var objectType = obj.GetType();
-        if (_systemJsonCache.TryGetValue(objectType, out var needsSystemJson))
-            return needsSystemJson;
 
         // Circular reference check
         var visited = new HashSet<object>();
@@ -108,7 +98,6 @@ public class AsyncHttpPublisher
 
             if (current is System.Text.Json.JsonElement)
             {
-                _systemJsonCache[objectType] = true;
                 return true;
             }
 
@@ -140,7 +129,6 @@ public class AsyncHttpPublisher
                         var value = prop.GetValue(current);
                         if (value is System.Text.Json.JsonElement)
                         {
-                            _systemJsonCache[objectType] = true;
                             return true;
                         }
 
@@ -159,7 +147,6 @@ public class AsyncHttpPublisher
             }
         }
 
-        _systemJsonCache[objectType] = false;
         return false;
     }
 }
