@@ -20,14 +20,14 @@ public class AsyncReceiver([NotNull] string scope) : Attribute, IAuthorizationFi
     /// </summary>
     public void OnAuthorization(AuthorizationFilterContext context)
     {
-        var pp = context.HttpContext.Request.Headers?.FirstOrDefault(h =>
+        var providedKey = context.HttpContext.Request.Headers?.FirstOrDefault(h =>
                 h.Key.Equals("X-API-KEY", StringComparison.InvariantCultureIgnoreCase))
             .Value.SingleOrDefault();
 
         if (context.HttpContext.RequestServices.GetServices<AsyncReceiverOptions>()
             .All(option => !string.Equals(option.Scope, scope, StringComparison.InvariantCultureIgnoreCase) ||
-                           pp is null ||
-                           !KeyMatches(pp, option.Key)))
+                           providedKey is null ||
+                           !KeyMatches(providedKey, option.Key)))
             context.Result = new StatusCodeResult(StatusCodes.Status403Forbidden);
     }
 
